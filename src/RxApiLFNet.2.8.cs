@@ -261,7 +261,7 @@ namespace Jalrono.NET
   public partial class NativeDelegateHolder : IDisposable
   {
     // Constructors
-    public NativeDelegateHolder(NativeStatusMessageHandler xDel) { this.m_xDelegate = xDel; }
+    public NativeDelegateHolder(NativeStatusMessageHandler xDel) { this.m_xDelegate = xDel; this.m_hDelegate = GCHandle.Alloc(xDel); }
 
     // Fields
     private GCHandle m_hDelegate;
