@@ -140,7 +140,7 @@ internal static unsafe class Module1
     s.xValid.Clear();
     return true;
   }
-  public static bool dy(uint uRaySeqID, uint uFrameIdx) { return Seq(uRaySeqID) && uFrameIdx < s.xFrames.Count && Frame((int)uFrameIdx); }
+  public static bool dy(uint uRaySeqID, uint uFrameIdx) { return Seq(uRaySeqID) && Frame((int)uFrameIdx); }
   public static bool dx(uint uRaySeqID, int iStep) { return Seq(uRaySeqID) && Frame(s.iFrame + iStep); }
   private static bool Frame(int iFrame) { if (iFrame < 0 || iFrame >= s.xFrames.Count) return false; s.iFrame = iFrame; return true; }
   public static bool ef(uint uRaySeqID) { if (!Seq(uRaySeqID)) return false; s.bSeqBound = false; return true; }
