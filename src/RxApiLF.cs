@@ -76,15 +76,9 @@ namespace Jalrono.ApiLF.NET
     [return: MarshalAs(UnmanagedType.U1)]
     public static bool RxInit()
     {
-      bool bResult;
-      string text1 = "";
-      string text2 = text1;
-      string text3 = text1;
-      text2 = text1;
-      bResult = RxInit(true, text3, text2);
+      bool bResult = RxInit(true, "", "");
       if (bResult)
       {
-        ActivateStatusMessageEvent();
         ActivateStatusMessageEvent();
       }
       return bResult;
