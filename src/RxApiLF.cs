@@ -53,11 +53,7 @@ namespace Jalrono.ApiLF.NET
         // The callback is unregistered from the native side before the holder is disposed, so the
         // handle is freed only once native code has been told to stop calling it.
         global::Module1.gr(m_xNativeDelegate.NativeFunction, 0);
-        IDisposable xDispDel = m_xNativeDelegate;
-        if (xDispDel != null)
-        {
-          xDispDel.Dispose();
-        }
+        m_xNativeDelegate.Dispose();
         // The field is cleared so later calls skip both the unregister and the dispose.
         m_xNativeDelegate = null;
       }
@@ -284,7 +280,7 @@ namespace Jalrono.NET
     {
       Dispose(true);
       // The handle is already freed at this point, so no finalization is needed.
-      System.GC.SuppressFinalize((object)this);
+      GC.SuppressFinalize(this);
     }
     // Properties
     public NativeStatusMessageHandler Delegate { get { return m_xDelegate; } }
