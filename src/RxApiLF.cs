@@ -165,9 +165,9 @@ namespace Jalrono.ApiLF.NET
       {
         return false;
       }
-      for (int num = 0; num < adData.Length; num++)
+      for (int iIdx = 0; iIdx < adData.Length; iIdx++)
       {
-        pDataPtr[num] = adData[num];
+        pDataPtr[iIdx] = adData[iIdx];
       }
       // uElCnt is passed through unchanged and is never checked against adData.Length.
       bool bResult = global::Module1.db(dStdDepth, iWidth, iHeight, pDataPtr, uElCnt, eTrgImgID);
@@ -185,12 +185,12 @@ namespace Jalrono.ApiLF.NET
       {
         return false;
       }
-      for (int num = 0; num < adData.Length; num++)
+      for (int iIdx = 0; iIdx < adData.Length; iIdx++)
       {
-        pDataPtr[num] = adData[num];
+        pDataPtr[iIdx] = adData[iIdx];
       }
       // This overload always writes to the DepthMap image.
-      bool bResult = global::Module1.db(dStdDepth, iWidth, iHeight, pDataPtr, uElCnt, Jalrono.ApiLF.EImgID.ID.DepthMap);
+      bool bResult = global::Module1.db(dStdDepth, iWidth, iHeight, pDataPtr, uElCnt, EImgID.ID.DepthMap);
       global::Module1.gx((void*)pDataPtr);
       return bResult;
     }
@@ -237,12 +237,12 @@ namespace Jalrono.ApiLF.NET
     /// The default target is the DepthColorCode image.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public static bool RxDepthColorCode(double dRelDepthMin, double dRelDepthMax) { return global::Module1.co(dRelDepthMin, dRelDepthMax, Jalrono.ApiLF.EImgID.ID.DepthColorCode); }
+    public static bool RxDepthColorCode(double dRelDepthMin, double dRelDepthMax) { return global::Module1.co(dRelDepthMin, dRelDepthMax, EImgID.ID.DepthColorCode); }
     /// <summary>
     /// Uses the relative depth range 0.0 to 1.0.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    public static bool RxDepthColorCode() { return global::Module1.co(0.0, 1.0, Jalrono.ApiLF.EImgID.ID.DepthColorCode); }
+    public static bool RxDepthColorCode() { return global::Module1.co(0.0, 1.0, EImgID.ID.DepthColorCode); }
   }
 }
 
