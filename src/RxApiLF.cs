@@ -1,11 +1,8 @@
 using System;
-using System.Runtime;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using Jalrono.NET;
 using Jalrono.ApiLF;
-using Jalrono.ApiLF.NET;
 
 namespace Jalrono.ApiLF.NET
 {
@@ -263,7 +260,6 @@ namespace Jalrono.NET
     /// it is still allocated, so freeing twice cannot happen.
     /// </summary>
     private void FreeDelegateHandleOnFinalize() { if (m_hDelegate.IsAllocated) { m_hDelegate.Free(); } }
-    [HandleProcessCorruptedStateExceptions]
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool bDisposing)
     {
       // True comes from Dispose(), false from finalization. Both paths free the same handle.

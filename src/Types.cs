@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using Jalrono.NET;
 using Jalrono.ApiLF;
-using Jalrono.ApiLF.NET;
 
 namespace Jalrono.ApiLF
 {
