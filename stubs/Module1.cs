@@ -26,7 +26,7 @@ internal static unsafe class Module1
   private static readonly List<(IntPtr, IntPtr)> s_xCallbacks = new List<(IntPtr, IntPtr)>();
   private static double s_dLastExec;
   // Null while not initialised.
-  private static CState s;
+  private static CState s_xState;
 
   // Memory, clock and status callbacks
   public static void* gw(uint uSize) { try { return NativeMemory.Alloc(uSize); } catch (OutOfMemoryException) { return null; } }
@@ -53,131 +53,131 @@ internal static unsafe class Module1
   // Start and licence
   public static bool gq(bool bFlag, string sLibPath, string sCalibPath)
   {
-    s = Folder(sLibPath) && Folder(sCalibPath) ? new CState() : null;
-    return s != null;
+    s_xState = FolderOrEmpty(sLibPath) && FolderOrEmpty(sCalibPath) ? new CState() : null;
+    return s_xState != null;
   }
-  private static bool Folder(string sPath) { return string.IsNullOrEmpty(sPath) || Directory.Exists(sPath); }
-  public static bool gm() { bool bWasInit = s != null; s = null; return bWasInit; }
+  private static bool FolderOrEmpty(string sPath) { return string.IsNullOrEmpty(sPath) || Directory.Exists(sPath); }
+  public static bool gm() { bool bWasInit = s_xState != null; s_xState = null; return bWasInit; }
   public static bool gl(uint uID) { return false; }
   public static bool gj() { return false; }
-  public static bool gb(int iDevice, bool bUseGL) { return s != null && iDevice == 0; }
+  public static bool gb(int iDevice, bool bUseGL) { return s_xState != null && iDevice == 0; }
 
   // Camera
-  private static bool Cam(uint uCamIdx) { return s != null && uCamIdx == 0 && s.bOpen; }
-  private static bool Calib(uint uCamIdx) { return Cam(uCamIdx) && s.bCalib; }
-  public static bool fz() { if (s == null) return false; s.bDriver = true; return true; }
-  public static bool fy() { if (s == null || !s.bDriver) return false; s.bRegistered = true; return true; }
+  private static bool CamOpen(uint uCamIdx) { return s_xState != null && uCamIdx == 0 && s_xState.bOpen; }
+  private static bool CamCalibrated(uint uCamIdx) { return CamOpen(uCamIdx) && s_xState.bCalib; }
+  public static bool fz() { if (s_xState == null) return false; s_xState.bDriver = true; return true; }
+  public static bool fy() { if (s_xState == null || !s_xState.bDriver) return false; s_xState.bRegistered = true; return true; }
   public static bool fx(uint uCamIdx)
   {
-    if (s == null || uCamIdx != 0 || !s.bRegistered) return false;
-    s.bOpen = true;
+    if (s_xState == null || uCamIdx != 0 || !s_xState.bRegistered) return false;
+    s_xState.bOpen = true;
     Report(EStatusMessage.ID.Opened, uCamIdx);
     return true;
   }
   public static bool fw(uint uCamIdx)
   {
-    if (!Cam(uCamIdx)) return false;
-    s.bOpen = false;
+    if (!CamOpen(uCamIdx)) return false;
+    s_xState.bOpen = false;
     Report(EStatusMessage.ID.Closed, uCamIdx);
     return true;
   }
-  public static bool fu(uint uCamIdx) { return Cam(uCamIdx); }
-  public static bool ft(uint uCamIdx, bool bSuspend) { if (!Cam(uCamIdx)) return false; s.bSuspended = bSuspend; return true; }
+  public static bool fu(uint uCamIdx) { return CamOpen(uCamIdx); }
+  public static bool ft(uint uCamIdx, bool bSuspend) { if (!CamOpen(uCamIdx)) return false; s_xState.bSuspended = bSuspend; return true; }
   public static bool fs(uint uCamIdx)
   {
-    if (!Cam(uCamIdx) || s.bSuspended || !Ray()) return false;
-    s.xValid.Clear();
+    if (!CamOpen(uCamIdx) || s_xState.bSuspended || !RayBound()) return false;
+    s_xState.xValid.Clear();
     Report(EStatusMessage.ID.Captured, uCamIdx);
     return true;
   }
-  public static bool fm(uint uCamIdx, bool bForce) { if (!Cam(uCamIdx) || (s.bCalib && !bForce)) return false; s.bCalib = true; return true; }
-  public static bool fr(uint uCamIdx) { return Calib(uCamIdx); }
-  public static bool fl(uint uCamIdx) { return Calib(uCamIdx); }
-  public static bool fk(uint uCamIdx, uint uImgCnt) { return Calib(uCamIdx) && uImgCnt > 0; }
+  public static bool fm(uint uCamIdx, bool bForce) { if (!CamOpen(uCamIdx) || (s_xState.bCalib && !bForce)) return false; s_xState.bCalib = true; return true; }
+  public static bool fr(uint uCamIdx) { return CamCalibrated(uCamIdx); }
+  public static bool fl(uint uCamIdx) { return CamCalibrated(uCamIdx); }
+  public static bool fk(uint uCamIdx, uint uImgCnt) { return CamCalibrated(uCamIdx) && uImgCnt > 0; }
   public static bool fo(uint uCamIdx, double dFStop, double dFocus)
   {
-    if (!Cam(uCamIdx) || !(dFStop > 0) || !(dFocus > 0)) return false;
-    s.iLensSettings++;
+    if (!CamOpen(uCamIdx) || !(dFStop > 0) || !(dFocus > 0)) return false;
+    s_xState.iLensSettings++;
     return true;
   }
-  public static bool fn(uint uCamIdx) { if (!Cam(uCamIdx) || s.iLensSettings == 0) return false; s.iLensSettings--; return true; }
-  public static bool fp(uint uCamIdx) { if (!Cam(uCamIdx)) return false; s.bCalib = false; s.iLensSettings = 0; return true; }
+  public static bool fn(uint uCamIdx) { if (!CamOpen(uCamIdx) || s_xState.iLensSettings == 0) return false; s_xState.iLensSettings--; return true; }
+  public static bool fp(uint uCamIdx) { if (!CamOpen(uCamIdx)) return false; s_xState.bCalib = false; s_xState.iLensSettings = 0; return true; }
 
   // Rays and sequences
-  private static bool Ray() { return s != null && s.hRay != 0; }
-  private static bool Seq(uint uRaySeqID) { return s != null && uRaySeqID == 1 && s.xFrames.Count > 0; }
+  private static bool RayBound() { return s_xState != null && s_xState.hRay != 0; }
+  private static bool SeqOpen(uint uRaySeqID) { return s_xState != null && uRaySeqID == 1 && s_xState.xFrames.Count > 0; }
   public static bool ev(uint hRay)
   {
-    if (s == null || hRay == 0) return false;
-    s.xRays.TryAdd(hRay, new CRxMetaData());
-    s.hRay = hRay;
+    if (s_xState == null || hRay == 0) return false;
+    s_xState.xRays.TryAdd(hRay, new CRxMetaData());
+    s_xState.hRay = hRay;
     return true;
   }
   public static bool fb(uint hRay)
   {
-    if (s == null || !s.xRays.Remove(hRay)) return false;
-    if (s.hRay == hRay) s.hRay = 0;
+    if (s_xState == null || !s_xState.xRays.Remove(hRay)) return false;
+    if (s_xState.hRay == hRay) s_xState.hRay = 0;
     return true;
   }
   public static bool ej(uint uImgID, CRxMetaData* pMetaData)
   {
-    if (s == null || !s.xRays.ContainsKey(uImgID)) return false;
-    s.xRays[uImgID] = *pMetaData;
+    if (s_xState == null || !s_xState.xRays.ContainsKey(uImgID)) return false;
+    s_xState.xRays[uImgID] = *pMetaData;
     return true;
   }
   public static bool ed()
   {
-    if (!Ray()) return false;
-    s.xFrames.Add(s.xRays[s.hRay]);
-    s.iFrame = s.xFrames.Count - 1;
-    s.bSeqBound = true;
+    if (!RayBound()) return false;
+    s_xState.xFrames.Add(s_xState.xRays[s_xState.hRay]);
+    s_xState.iFrame = s_xState.xFrames.Count - 1;
+    s_xState.bSeqBound = true;
     return true;
   }
   public static bool ee()
   {
-    if (!Ray() || !s.bSeqBound) return false;
-    s.xRays[s.hRay] = s.xFrames[s.iFrame];
-    s.xValid.Clear();
+    if (!RayBound() || !s_xState.bSeqBound) return false;
+    s_xState.xRays[s_xState.hRay] = s_xState.xFrames[s_xState.iFrame];
+    s_xState.xValid.Clear();
     return true;
   }
-  public static bool dy(uint uRaySeqID, uint uFrameIdx) { return Seq(uRaySeqID) && Frame((int)uFrameIdx); }
-  public static bool dx(uint uRaySeqID, int iStep) { return Seq(uRaySeqID) && Frame(s.iFrame + iStep); }
-  private static bool Frame(int iFrame) { if (iFrame < 0 || iFrame >= s.xFrames.Count) return false; s.iFrame = iFrame; return true; }
-  public static bool ef(uint uRaySeqID) { if (!Seq(uRaySeqID)) return false; s.bSeqBound = false; return true; }
-  public static bool eh(uint uRaySeqID) { if (!Seq(uRaySeqID)) return false; s.xFrames.Clear(); s.bSeqBound = false; return true; }
+  public static bool dy(uint uRaySeqID, uint uFrameIdx) { return SeqOpen(uRaySeqID) && SetFrame((int)uFrameIdx); }
+  public static bool dx(uint uRaySeqID, int iStep) { return SeqOpen(uRaySeqID) && SetFrame(s_xState.iFrame + iStep); }
+  private static bool SetFrame(int iFrame) { if (iFrame < 0 || iFrame >= s_xState.xFrames.Count) return false; s_xState.iFrame = iFrame; return true; }
+  public static bool ef(uint uRaySeqID) { if (!SeqOpen(uRaySeqID)) return false; s_xState.bSeqBound = false; return true; }
+  public static bool eh(uint uRaySeqID) { if (!SeqOpen(uRaySeqID)) return false; s_xState.xFrames.Clear(); s_xState.bSeqBound = false; return true; }
 
   // Images and processing
-  private static bool Valid(EImgID.ID eID) { return s != null && s.xValid.Contains(eID); }
-  private static bool Make(bool bOk, EImgID.ID eID) { if (bOk) s.xValid.Add(eID); return bOk; }
+  private static bool Valid(EImgID.ID eID) { return s_xState != null && s_xState.xValid.Contains(eID); }
+  private static bool MarkValid(bool bOk, EImgID.ID eID) { if (bOk) s_xState.xValid.Add(eID); return bOk; }
   // Ends a processing call that started at dStart on the clock.
   private static bool Done(double dStart, bool bOk) { s_dLastExec = gu() - dStart; return bOk; }
   public static bool dk(EImgID eImgID) { return Valid(eImgID.m_eID); }
   public static bool di(EImgID eImgID) { return Valid(eImgID.m_eID); }
   public static bool dv(uint uIntImgIDs) { return Valid((EImgID.ID)uIntImgIDs); }
-  public static bool de() { return Done(gu(), Ray()); }
-  public static bool dd() { return Done(gu(), Ray()); }
-  public static bool dc() { return Done(gu(), Ray()); }
+  public static bool de() { return Done(gu(), RayBound()); }
+  public static bool dd() { return Done(gu(), RayBound()); }
+  public static bool dc() { return Done(gu(), RayBound()); }
   public static bool db(double dStdDepth, int iWidth, int iHeight, double* pData, uint uElCnt, EImgID eTrgImgID)
   {
     double dStart = gu();
-    bool bOk = s != null && iWidth > 0 && iHeight > 0 && uElCnt == (long)iWidth * iHeight;
+    bool bOk = s_xState != null && iWidth > 0 && iHeight > 0 && uElCnt == (long)iWidth * iHeight;
     for (uint u = 0; bOk && u < uElCnt; u++)
     {
       bOk = !double.IsNaN(pData[u]);
     }
-    return Done(dStart, Make(bOk, eTrgImgID.m_eID));
+    return Done(dStart, MarkValid(bOk, eTrgImgID.m_eID));
   }
-  public static bool da(double dRelDepth) { return Done(gu(), Ray()); }
-  public static bool cz(double dRelDepth, double dViewOffX, double dViewOffY) { return Done(gu(), Ray()); }
-  public static bool cy(double dRelDepth) { return Done(gu(), Ray()); }
-  public static bool cx(double dRelDepth, double dEyeSep, double dViewRotDeg, double dViewOffX, double dViewOffY) { return Done(gu(), Ray()); }
-  public static bool cw(double dStdDepth) { return Done(gu(), Ray() && Valid(EImgID.ID.DepthMap)); }
-  public static bool cv(double dStdDepth, double dViewOffX, double dViewOffY) { return Done(gu(), Ray() && Valid(EImgID.ID.DepthMap)); }
-  public static bool cu(double dStdDepth) { return Done(gu(), Ray() && Valid(EImgID.ID.DepthMap)); }
-  public static bool ct(double dStdDepth, double dEyeSep, double dViewRotDeg, double dViewOffX, double dViewOffY) { return Done(gu(), Ray() && Valid(EImgID.ID.DepthMap)); }
-  public static bool cs(bool bUpdate) { return Done(gu(), Make(Ray(), EImgID.ID.DepthMap)); }
-  public static bool cr(double dViewOffX, double dViewOffY, bool bUpdate) { return Done(gu(), Make(Ray(), EImgID.ID.DepthMap)); }
-  public static bool cq(bool bUpdate) { return Done(gu(), Make(Ray(), EImgID.ID.DepthMap)); }
-  public static bool cp(double dEyeSep, double dViewRotDeg, double dViewOffX, double dViewOffY, bool bUpdate) { return Done(gu(), Make(Ray(), EImgID.ID.DepthMap)); }
-  public static bool co(double dRelDepthMin, double dRelDepthMax, EImgID eTrgImgID) { return Done(gu(), Make(Valid(EImgID.ID.DepthMap) && dRelDepthMin < dRelDepthMax, eTrgImgID.m_eID)); }
+  public static bool da(double dRelDepth) { return Done(gu(), RayBound()); }
+  public static bool cz(double dRelDepth, double dViewOffX, double dViewOffY) { return Done(gu(), RayBound()); }
+  public static bool cy(double dRelDepth) { return Done(gu(), RayBound()); }
+  public static bool cx(double dRelDepth, double dEyeSep, double dViewRotDeg, double dViewOffX, double dViewOffY) { return Done(gu(), RayBound()); }
+  public static bool cw(double dStdDepth) { return Done(gu(), RayBound() && Valid(EImgID.ID.DepthMap)); }
+  public static bool cv(double dStdDepth, double dViewOffX, double dViewOffY) { return Done(gu(), RayBound() && Valid(EImgID.ID.DepthMap)); }
+  public static bool cu(double dStdDepth) { return Done(gu(), RayBound() && Valid(EImgID.ID.DepthMap)); }
+  public static bool ct(double dStdDepth, double dEyeSep, double dViewRotDeg, double dViewOffX, double dViewOffY) { return Done(gu(), RayBound() && Valid(EImgID.ID.DepthMap)); }
+  public static bool cs(bool bUpdate) { return Done(gu(), MarkValid(RayBound(), EImgID.ID.DepthMap)); }
+  public static bool cr(double dViewOffX, double dViewOffY, bool bUpdate) { return Done(gu(), MarkValid(RayBound(), EImgID.ID.DepthMap)); }
+  public static bool cq(bool bUpdate) { return Done(gu(), MarkValid(RayBound(), EImgID.ID.DepthMap)); }
+  public static bool cp(double dEyeSep, double dViewRotDeg, double dViewOffX, double dViewOffY, bool bUpdate) { return Done(gu(), MarkValid(RayBound(), EImgID.ID.DepthMap)); }
+  public static bool co(double dRelDepthMin, double dRelDepthMax, EImgID eTrgImgID) { return Done(gu(), MarkValid(Valid(EImgID.ID.DepthMap) && dRelDepthMin < dRelDepthMax, eTrgImgID.m_eID)); }
 }
